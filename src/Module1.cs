@@ -383,7 +383,7 @@ internal partial class Module1
     // Devices are freed from last to first. Null entries are skipped.
     for (; index >= 0; --index)
     {
-      tagDevice* device = *Module1.amt(devices, (uint) index);
+      tagDevice* device = (tagDevice*) *(int*) Module1.amt(devices, (uint) index);
       if (device != null)
       {
         Module1.alt(device);

@@ -197,7 +197,10 @@ internal unsafe partial class Module1
       return 22;
     if (destinationSize < count)
       return 34;
-    System.Buffer.MemoryCopy(source, destination, destinationSize, count);
+    // Through a copy, so overlapping ranges move as memmove's do.
+    byte[] bytes = new byte[count];
+    Marshal.Copy((System.IntPtr) source, bytes, 0, (int) count);
+    Marshal.Copy(bytes, 0, (System.IntPtr) destination, (int) count);
     return 0;
   }
 
