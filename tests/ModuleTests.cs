@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.InteropServices;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,9 +26,9 @@ public unsafe class ModuleTests
   {
     Assert.Equal(1, Module1.fm);
     Assert.True(Module1.fx >= 1);
-    Assert.Equal((IntPtr) (delegate*<void>) &Module1.akm, ((IntPtr*) Module1.gh)[0]);
-    Assert.Equal((IntPtr) (delegate*<void>) &Module1.aop, ((IntPtr*) Module1.gh)[1]);
-    Assert.Equal((IntPtr) (delegate*<void>) &Module1.aio, ((IntPtr*) Module1.__onexitbegin_app_domain)[0]);
+    // akm and aop in the process list, aio in the domain's: the unload test sees each run.
+    Assert.Equal(2L, (IntPtr*) Module1.gi - (IntPtr*) Module1.gh);
+    Assert.Equal(1L, (IntPtr*) Module1.__onexitend_app_domain - (IntPtr*) Module1.__onexitbegin_app_domain);
   }
 
   [Fact]
@@ -63,4 +65,54 @@ public unsafe class ModuleTests
     Assert.IsType<InvalidOperationException>(thrown.InnerException);
     Assert.Equal(1, Module1.fx);
   });
+}
+
+// Blocks on the low heap, where the code's 32-bit pointers reach them.
+internal static unsafe class Low
+{
+  internal static uint Block(uint size) => (uint) Module1.@new(size);
+
+  internal static int Get(uint block, long offset) => *(int*) ((long) block + offset);
+
+  internal static void Set(uint block, long offset, int value) => *(int*) ((long) block + offset) = value;
+
+  internal static uint Text(string text)
+  {
+    byte[] bytes = System.Text.Encoding.ASCII.GetBytes(text + "\0");
+    uint block = Low.Block((uint) bytes.Length);
+    Marshal.Copy(bytes, 0, (IntPtr) block, bytes.Length);
+    return block;
+  }
+
+  // Runs with stubs/ first on PATH and returns what was shown; screen.EnabledWhileShown tells
+  // whether the window took input while a message was shown.
+  internal static string Shown(Action run, Screen screen)
+  {
+    string path = Environment.GetEnvironmentVariable("PATH");
+    TextWriter output = Console.Out;
+    Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs")) + ":" + path);
+    Console.SetOut(screen);
+    try
+    {
+      run();
+    }
+    finally
+    {
+      Console.SetOut(output);
+      Environment.SetEnvironmentVariable("PATH", path);
+    }
+    return screen.ToString();
+  }
+
+  internal sealed class Screen : StringWriter
+  {
+    internal Module1.Window Window;
+    internal bool EnabledWhileShown;
+
+    public override void WriteLine(string value)
+    {
+      this.EnabledWhileShown |= this.Window?.Enabled == true;
+      base.WriteLine(value);
+    }
+  }
 }
