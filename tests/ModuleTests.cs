@@ -65,6 +65,17 @@ public unsafe class ModuleTests
     Assert.IsType<InvalidOperationException>(thrown.InnerException);
     Assert.Equal(1, Module1.fx);
   });
+
+  [Fact]
+  public void MainInstallsEachApkItIsGiven()
+  {
+    string apk = Path.GetTempFileName();
+    File.WriteAllText(apk, "PK\u0003\u0004");
+    int status = 1;
+    Assert.Contains("Success", Low.Shown(() => status = Module1.Main(new[] { apk }), new Low.Screen()));
+    Assert.Equal(0, status);
+    Assert.Equal(1, Module1.Main(new string[0]));
+  }
 }
 
 // Blocks on the low heap, where the code's 32-bit pointers reach them.
