@@ -57,8 +57,9 @@ internal unsafe partial class Module1
     CvivoApkInstallerApp* app = (CvivoApkInstallerApp*) Module1.@new(32U);
     CvivoApkInstallerDlg* dialog = (CvivoApkInstallerDlg*) Module1.@new(124U);
     // The path starts as an empty CString with one reference.
-    *(int*) ((long) (uint) dialog + 120L) = (int) Module1.@new(17U) + 16;
-    *(int*) ((long) *(int*) ((long) (uint) dialog + 120L) - 4L) = 1;
+    uint empty = (uint) Module1.@new(17U);
+    *(int*) ((long) empty + 12L) = 1;
+    *(int*) ((long) (uint) dialog + 120L) = (int) empty + 16;
     Module1.CreateFromTemplate((CDialog*) dialog, 102U, null);
     Module1.MainEnableDragDrop(dialog);
     *(int*) ((long) (uint) app + 28L) = (int) dialog;
