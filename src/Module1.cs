@@ -26,15 +26,15 @@ internal partial class Module1
   internal static bool NeedsInitialization()
   {
     int needed;
-    needed = Module1.ahg() && !Module1.fu || Module1.ahh() && !Module1.fw && Module1.__native_startup_state == default(__enative_startup_state) ? 1 : 0;
+    needed = Module1.ahg() && !Module1.initializedPerProcess || Module1.ahh() && !Module1.initializedNative && Module1.__native_startup_state == default(__enative_startup_state) ? 1 : 0;
     return (byte) needed != 0;
   }
 
-  internal static void ClearInitializedMarker() => Module1.fm = 0;
+  internal static void ClearInitializedMarker() => Module1.initialized = 0;
 
-  internal static void ClearUnloadedMarker() => Module1.fc = 0;
+  internal static void ClearUnloadedMarker() => Module1.unloaded = 0;
 
-  internal static void ClearFlag() => Module1.fh = false;
+  internal static void ClearDefaultDomainFlag() => Module1.isDefaultDomain = false;
 
   internal static void ResetProgressStateA() => Module1.fp = default(g.Progress.State);
 
@@ -62,15 +62,15 @@ internal partial class Module1
   internal static unsafe int OnNativeExit(void* cookie)
   {
     Module1._exit_callback();
-    Module1.fu = false;
-    if (Module1.ga)
+    Module1.initializedPerProcess = false;
+    if (Module1.initializedNativeFromCctor)
     {
       Module1._cexit();
       // Resets the startup state after _cexit so a later load can start again.
       Module1.__native_startup_state = default(__enative_startup_state);
-      Module1.ga = false;
+      Module1.initializedNativeFromCctor = false;
     }
-    Module1.fw = false;
+    Module1.initializedNative = false;
     return 0;
   }
 
@@ -78,12 +78,12 @@ internal partial class Module1
   [System.Runtime.ConstrainedExecution.PrePrepareMethod]
   internal static void OnDomainUnload(object source, System.EventArgs arguments)
   {
-    // Runs only after initialization, and the exchange on fc lets only the first unload event
-    // through.
-    if (Module1.fm == 0 || System.Threading.Interlocked.Exchange(ref Module1.fc, 1) != 0)
+    // Runs only after initialization, and the exchange on unloaded lets only the first unload
+    // event through.
+    if (Module1.initialized == 0 || System.Threading.Interlocked.Exchange(ref Module1.unloaded, 1) != 0)
       return;
-    // The exit callback runs for every domain. aia runs only when the count at fx reaches zero.
-    int lastReference = System.Threading.Interlocked.Decrement(ref Module1.fx) == 0 ? 1 : 0;
+    // The exit callback runs for every domain. aia runs only when domainCount reaches zero.
+    int lastReference = System.Threading.Interlocked.Decrement(ref Module1.domainCount) == 0 ? 1 : 0;
     Module1._app_exit_callback();
     if ((byte) lastReference == 0)
       return;
@@ -96,7 +96,7 @@ internal partial class Module1
   {
     try
     {
-      int lastReference = System.Threading.Interlocked.Decrement(ref Module1.fx) == 0 ? 1 : 0;
+      int lastReference = System.Threading.Interlocked.Decrement(ref Module1.domainCount) == 0 ? 1 : 0;
       Module1.RunAppExitCallback();
       if (lastReference == 0)
         return;
@@ -124,14 +124,14 @@ internal partial class Module1
       // step that failed.
       Module1.SetHandleText((i*) self, "The C++ module failed to load.\n");
       // The increment sits in a finally block of a prepared region so it cannot be cut short. Then
-      // counted is true exactly when fx was raised, and cleanup undoes only that.
+      // counted is true exactly when domainCount was raised, and cleanup undoes only that.
       System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
       try
       {
       }
       finally
       {
-        System.Threading.Interlocked.Increment(ref Module1.fx);
+        System.Threading.Interlocked.Increment(ref Module1.domainCount);
         counted = true;
       }
       Module1.ahx(self);
@@ -211,9 +211,9 @@ internal partial class Module1
       // 128 bytes hold 32 four-byte function pointers. Begin equal to end marks an empty list, and
       // the pointer is kept encoded.
       System.IntPtr buffer = Marshal.AllocHGlobal(128);
-      Module1.gh = (delegate*<void>*) Module1._encode_pointer(buffer.ToPointer());
-      Module1.gi = Module1.gh;
-      Module1.gg = 32U;
+      Module1.__onexitbegin_m = (delegate*<void>*) Module1._encode_pointer(buffer.ToPointer());
+      Module1.__onexitend_m = Module1.__onexitbegin_m;
+      Module1.__exit_list_size = 32U;
       result = 1;
     }
     return result;

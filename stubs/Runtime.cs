@@ -25,17 +25,17 @@ internal unsafe partial class Module1
       throw new System.InvalidOperationException("Managed code may not run under the loader lock.");
     Module1.ClearInitializedMarker();
     Module1.ClearUnloadedMarker();
-    Module1.ClearFlag();
+    Module1.ClearDefaultDomainFlag();
     Module1.ResetProgressStateA();
     Module1.ResetProgressStateB();
     Module1.ResetProgressStateC();
     Module1.ResetProgressStateD();
     Module1._initatexit_app_domain();
     Module1.RegisterAppDomainCleanup();
-    Module1.fh = System.AppDomain.CurrentDomain.IsDefaultAppDomain();
+    Module1.isDefaultDomain = System.AppDomain.CurrentDomain.IsDefaultAppDomain();
     // Statics are per domain here, so each domain starts its own native part.
     Module1.InitializeDefaultDomain(self);
-    Module1.fm = 1;
+    Module1.initialized = 1;
     Module1.RegisterUnloadEvents(self);
   }
 
@@ -52,7 +52,7 @@ internal unsafe partial class Module1
     Module1.__native_startup_state = __enative_startup_state.__initializing;
     Module1.InitializeGlobals();
     Module1.__native_startup_state = __enative_startup_state.__initialized;
-    Module1.fu = Module1.fw = Module1.ga = true;
+    Module1.initializedPerProcess = Module1.initializedNative = Module1.initializedNativeFromCctor = true;
   }
 
   internal static void asi(System.EventHandler handler)
@@ -67,7 +67,7 @@ internal unsafe partial class Module1
 
   internal static void ash(System.Exception innerException, System.Exception nested) => throw new System.Exception(nested?.Message ?? "The C++ module failed during cleanup.", innerException);
 
-  internal static int _atexit_m(delegate*<void> function) => Module1.AppendExit(ref Module1.gh, ref Module1.gi, ref Module1.gg, function);
+  internal static int _atexit_m(delegate*<void> function) => Module1.AppendExit(ref Module1.__onexitbegin_m, ref Module1.__onexitend_m, ref Module1.__exit_list_size, function);
 
   internal static int _atexit_m_appdomain(delegate*<void> function) => Module1.AppendExit(ref Module1.__onexitbegin_app_domain, ref Module1.__onexitend_app_domain, ref Module1.__exit_list_size_app_domain, function);
 
@@ -92,7 +92,7 @@ internal unsafe partial class Module1
     }
   }
 
-  internal static void _exit_callback() => Module1.RunExitList(ref Module1.gh, ref Module1.gi);
+  internal static void _exit_callback() => Module1.RunExitList(ref Module1.__onexitbegin_m, ref Module1.__onexitend_m);
 
   internal static void _app_exit_callback() => Module1.RunExitList(ref Module1.__onexitbegin_app_domain, ref Module1.__onexitend_app_domain);
 

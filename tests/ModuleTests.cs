@@ -24,10 +24,10 @@ public unsafe class ModuleTests
   [Fact]
   public void LoadingRegistersTheCleanups()
   {
-    Assert.Equal(1, Module1.fm);
-    Assert.True(Module1.fx >= 1);
+    Assert.Equal(1, Module1.initialized);
+    Assert.True(Module1.domainCount >= 1);
     // akm and aop in the process list, aio in the domain's: the unload test sees each run.
-    Assert.Equal(2L, (IntPtr*) Module1.gi - (IntPtr*) Module1.gh);
+    Assert.Equal(2L, (IntPtr*) Module1.__onexitend_m - (IntPtr*) Module1.__onexitbegin_m);
     Assert.Equal(1L, (IntPtr*) Module1.__onexitend_app_domain - (IntPtr*) Module1.__onexitbegin_app_domain);
   }
 
@@ -41,15 +41,15 @@ public unsafe class ModuleTests
     Assert.False(Module1.aim());
     Assert.Null(Module1.GetHandle(lockEvent));
     Assert.Null(Module1.GetHandle(parentRead));
-    Assert.False(Module1.fu || Module1.fw || Module1.ga);
-    Assert.Equal(0, Module1.fx);
+    Assert.False(Module1.initializedPerProcess || Module1.initializedNative || Module1.initializedNativeFromCctor);
+    Assert.Equal(0, Module1.domainCount);
     // A second event is let through by nothing: the count stays.
     Module1.OnDomainUnload(null, EventArgs.Empty);
-    Assert.Equal(0, Module1.fx);
+    Assert.Equal(0, Module1.domainCount);
     g.LanguageSupport* languageSupport = Module1.ConstructLanguageSupport((g.LanguageSupport*) Module1.@new(4U));
     Module1.InitializeModule(languageSupport);
     Module1.DestroyLanguageSupport(languageSupport);
-    Assert.True(Module1.fm == 1 && Module1.fu && Module1.aim());
+    Assert.True(Module1.initialized == 1 && Module1.initializedPerProcess && Module1.aim());
     Assert.Equal(0U, Module1.WaitForSingleObject(*(int*) ((long) (uint) Module1.apkHelper + 356L), 0U));
   });
 
@@ -63,7 +63,7 @@ public unsafe class ModuleTests
     Module1.DestroyLanguageSupport(languageSupport);
     Assert.Equal("The C++ module failed to load.\n", thrown.Message);
     Assert.IsType<InvalidOperationException>(thrown.InnerException);
-    Assert.Equal(1, Module1.fx);
+    Assert.Equal(1, Module1.domainCount);
   });
 
   [Fact]
