@@ -26,7 +26,7 @@ internal partial class Module1
   internal static bool NeedsInitialization()
   {
     int needed;
-    needed = Module1.ahg() && !Module1.initializedPerProcess || Module1.ahh() && !Module1.initializedNative && Module1.__native_startup_state == default(__enative_startup_state) ? 1 : 0;
+    needed = Module1.HasPerProcess() && !Module1.initializedPerProcess || Module1.HasNative() && !Module1.initializedNative && Module1.__native_startup_state == default(__enative_startup_state) ? 1 : 0;
     return (byte) needed != 0;
   }
 
@@ -47,14 +47,14 @@ internal partial class Module1
   internal static unsafe void InitializeDefaultDomain(g.LanguageSupport* self)
   {
     Module1.SetHandleText((i*) self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-    Module1.ahj();
+    Module1.InitializeNative();
   }
 
   [System.Diagnostics.DebuggerStepThrough]
   internal static unsafe void RegisterUnloadEvents(g.LanguageSupport* self)
   {
     Module1.SetHandleText((i*) self, "The C++ module failed to load during registration for the unload events.\n");
-    Module1.asi(new System.EventHandler(Module1.OnDomainUnload));
+    Module1.AddUnloadHandlers(new System.EventHandler(Module1.OnDomainUnload));
   }
 
   internal static void RunAppExitCallback() => Module1._app_exit_callback();
@@ -82,12 +82,12 @@ internal partial class Module1
     // event through.
     if (Module1.initialized == 0 || System.Threading.Interlocked.Exchange(ref Module1.unloaded, 1) != 0)
       return;
-    // The exit callback runs for every domain. aia runs only when domainCount reaches zero.
+    // The exit callback runs for every domain. ExitNative runs only when domainCount reaches zero.
     int lastReference = System.Threading.Interlocked.Decrement(ref Module1.domainCount) == 0 ? 1 : 0;
     Module1._app_exit_callback();
     if ((byte) lastReference == 0)
       return;
-    Module1.aia();
+    Module1.ExitNative();
   }
 
   [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
@@ -100,15 +100,15 @@ internal partial class Module1
       Module1.RunAppExitCallback();
       if (lastReference == 0)
         return;
-      Module1.aia();
+      Module1.ExitNative();
     }
     catch (System.Exception ex)
     {
-      Module1.ash(innerException, ex);
+      Module1.ThrowNestedModuleLoadException(innerException, ex);
     }
     catch
     {
-      Module1.ash(innerException, (System.Exception) null);
+      Module1.ThrowNestedModuleLoadException(innerException, (System.Exception) null);
     }
   }
 
@@ -120,8 +120,8 @@ internal partial class Module1
     System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
     try
     {
-      // The text set before each step becomes the message passed to asf on failure, naming the
-      // step that failed.
+      // The text set before each step becomes the message passed to ThrowModuleLoadException on
+      // failure, naming the step that failed.
       Module1.SetHandleText((i*) self, "The C++ module failed to load.\n");
       // The increment sits in a finally block of a prepared region so it cannot be cut short. Then
       // counted is true exactly when domainCount was raised, and cleanup undoes only that.
@@ -134,19 +134,19 @@ internal partial class Module1
         System.Threading.Interlocked.Increment(ref Module1.domainCount);
         counted = true;
       }
-      Module1.ahx(self);
+      Module1.InitializeLanguageSupport(self);
     }
     catch (System.Exception ex)
     {
       if (counted)
         Module1.CleanupModule(self, ex);
-      Module1.asf(Module1.GetHandleText((i*) self), ex);
+      Module1.ThrowModuleLoadException(Module1.GetHandleText((i*) self), ex);
     }
     catch
     {
       if (counted)
         Module1.CleanupModule(self, (System.Exception) null);
-      Module1.asf(Module1.GetHandleText((i*) self), (System.Exception) null);
+      Module1.ThrowModuleLoadException(Module1.GetHandleText((i*) self), (System.Exception) null);
     }
   }
 
@@ -190,15 +190,15 @@ internal partial class Module1
     return (string) gcHandle.Target;
   }
 
-  internal static unsafe void RegisterAppDomainCleanup() => Module1._atexit_m_appdomain(&Module1.aio);
+  internal static unsafe void RegisterAppDomainCleanup() => Module1._atexit_m_appdomain(&Module1.DeleteAtExitLock);
 
   [System.Diagnostics.DebuggerStepThrough]
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool EnsureAtExitReady()
   {
-    if (!Module1.aim())
-      Module1.ail();
-    return Module1.aim();
+    if (!Module1.IsAtExitLockInitialized())
+      Module1.InitializeAtExitLock();
+    return Module1.IsAtExitLockInitialized();
   }
 
   [System.Diagnostics.DebuggerStepThrough]

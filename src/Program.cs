@@ -75,7 +75,8 @@ internal unsafe partial class Module1
     return 0;
   }
 
-  // The module's initializer pass, run by ahj: builds the globals and registers their cleanups.
+  // The module's initializer pass, run by InitializeNative: builds the globals and registers their
+  // cleanups.
   internal static void InitializeGlobals()
   {
     Module1.apkHelper = (CAPKHelper*) Module1.@new(360U);

@@ -19,7 +19,7 @@ internal unsafe partial class Module1
   [DllImport("libc")]
   private static extern int munmap(void* address, ulong length);
 
-  internal static void ahx(g.LanguageSupport* self)
+  internal static void InitializeLanguageSupport(g.LanguageSupport* self)
   {
     if (!Module1.IsSafeForManagedCode())
       throw new System.InvalidOperationException("Managed code may not run under the loader lock.");
@@ -39,12 +39,12 @@ internal unsafe partial class Module1
     Module1.RegisterUnloadEvents(self);
   }
 
-  // This image has native initializers (g) and a native startup (h) of its own.
-  internal static bool ahg() => true;
+  // This image has per-process initializers and a native startup of its own.
+  internal static bool HasPerProcess() => true;
 
-  internal static bool ahh() => true;
+  internal static bool HasNative() => true;
 
-  internal static void ahj()
+  internal static void InitializeNative()
   {
     if (!Module1.NeedsInitialization())
       return;
@@ -55,17 +55,17 @@ internal unsafe partial class Module1
     Module1.initializedPerProcess = Module1.initializedNative = Module1.initializedNativeFromCctor = true;
   }
 
-  internal static void asi(System.EventHandler handler)
+  internal static void AddUnloadHandlers(System.EventHandler handler)
   {
     System.AppDomain.CurrentDomain.DomainUnload += handler;
     System.AppDomain.CurrentDomain.ProcessExit += handler;
   }
 
-  internal static void aia() => Module1.OnNativeExit(null);
+  internal static void ExitNative() => Module1.OnNativeExit(null);
 
-  internal static void asf(string message, System.Exception innerException) => throw new System.Exception(message, innerException);
+  internal static void ThrowModuleLoadException(string message, System.Exception innerException) => throw new System.Exception(message, innerException);
 
-  internal static void ash(System.Exception innerException, System.Exception nested) => throw new System.Exception(nested?.Message ?? "The C++ module failed during cleanup.", innerException);
+  internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nested) => throw new System.Exception(nested?.Message ?? "The C++ module failed during cleanup.", innerException);
 
   internal static int _atexit_m(delegate*<void> function) => Module1.AppendExit(ref Module1.__onexitbegin_m, ref Module1.__onexitend_m, ref Module1.__exit_list_size, function);
 
@@ -110,16 +110,16 @@ internal unsafe partial class Module1
     begin = end = null;
   }
 
-  internal static bool aim() => Module1.atExitLock != null && Module1.GetHandleTarget(Module1.atExitLock) != null;
+  internal static bool IsAtExitLockInitialized() => Module1.atExitLock != null && Module1.GetHandleTarget(Module1.atExitLock) != null;
 
-  internal static void ail()
+  internal static void InitializeAtExitLock()
   {
     if (Module1.atExitLock == null)
       Module1.atExitLock = (g.o*) Module1.@new(4U);
     *(int*) Module1.atExitLock = (int) GCHandle.ToIntPtr(GCHandle.Alloc(new object()));
   }
 
-  internal static void aio()
+  internal static void DeleteAtExitLock()
   {
     ((GCHandle) Module1.GetHandleTarget(Module1.atExitLock)).Free();
     *(int*) Module1.atExitLock = 0;

@@ -26,7 +26,7 @@ public unsafe class ModuleTests
   {
     Assert.Equal(1, Module1.initialized);
     Assert.True(Module1.domainCount >= 1);
-    // akm and aop in the process list, aio in the domain's: the unload test sees each run.
+    // akm and aop in the process list, DeleteAtExitLock in the domain's: the unload test sees each run.
     Assert.Equal(2L, (IntPtr*) Module1.__onexitend_m - (IntPtr*) Module1.__onexitbegin_m);
     Assert.Equal(1L, (IntPtr*) Module1.__onexitend_app_domain - (IntPtr*) Module1.__onexitbegin_app_domain);
   }
@@ -38,7 +38,7 @@ public unsafe class ModuleTests
     Module1.CreatePipes(Module1.commander);
     int parentRead = *(int*) ((long) (uint) Module1.commander + 20L);
     Module1.OnDomainUnload(null, EventArgs.Empty);
-    Assert.False(Module1.aim());
+    Assert.False(Module1.IsAtExitLockInitialized());
     Assert.Null(Module1.GetHandle(lockEvent));
     Assert.Null(Module1.GetHandle(parentRead));
     Assert.False(Module1.initializedPerProcess || Module1.initializedNative || Module1.initializedNativeFromCctor);
@@ -49,7 +49,7 @@ public unsafe class ModuleTests
     g.LanguageSupport* languageSupport = Module1.ConstructLanguageSupport((g.LanguageSupport*) Module1.@new(4U));
     Module1.InitializeModule(languageSupport);
     Module1.DestroyLanguageSupport(languageSupport);
-    Assert.True(Module1.initialized == 1 && Module1.initializedPerProcess && Module1.aim());
+    Assert.True(Module1.initialized == 1 && Module1.initializedPerProcess && Module1.IsAtExitLockInitialized());
     Assert.Equal(0U, Module1.WaitForSingleObject(*(int*) ((long) (uint) Module1.apkHelper + 356L), 0U));
   });
 
