@@ -313,7 +313,7 @@ internal partial class Module1
     return references;
   }
 
-  internal static unsafe CRuntimeClass* GetRuntimeClass() => Module1.avr();
+  internal static unsafe CRuntimeClass* GetRuntimeClass() => Module1.GetAboutUsRuntimeClass();
 
   internal static unsafe void AboutDoDataExchange(CAboutUsDlg* self, CDataExchange* pDX)
   {
@@ -332,7 +332,7 @@ internal partial class Module1
     return Module1.avo((CDialog*) self, pMsg);
   }
 
-  internal static unsafe AFX_MSGMAP* AboutGetMessageMap(CAboutUsDlg* self) => Module1.ajo();
+  internal static unsafe AFX_MSGMAP* AboutGetMessageMap(CAboutUsDlg* self) => Module1.GetAboutThisMessageMap();
 
   internal static unsafe int AboutHandleCloseMessage(CAboutUsDlg* self, uint wParam, int lParam)
   {
@@ -372,7 +372,7 @@ internal partial class Module1
 
   internal static unsafe sbyte* LogicErrorWhat(std.logic_error* self) => Module1.asm((std.ae*) ((long) (uint) self + 12L));
 
-  internal static unsafe void RegisterCleanupA() => Module1._atexit_m(&Module1.akm);
+  internal static unsafe void RegisterApkHelperCleanup() => Module1._atexit_m(&Module1.CleanupApkHelper);
 
   internal static unsafe void ClearDevices(CAPKHelper* self)
   {
@@ -386,7 +386,7 @@ internal partial class Module1
       tagDevice* device = (tagDevice*) *(int*) Module1.amt(devices, (uint) index);
       if (device != null)
       {
-        Module1.alt(device);
+        Module1.DestroyDevice(device);
         Module1.delete((void*) device);
       }
     }
@@ -583,7 +583,7 @@ internal partial class Module1
     return result;
   }
 
-  internal static unsafe void RegisterCleanupB() => Module1._atexit_m(&Module1.aop);
+  internal static unsafe void RegisterCommanderCleanup() => Module1._atexit_m(&Module1.CleanupCommander);
 
   internal static unsafe void OnInternetStatus(Internet* self, void* hInternet, uint dwContext, uint dwInternetStatus, void* lpStatusInfo, uint dwStatusInfoLen)
   {
@@ -735,7 +735,7 @@ internal partial class Module1
     return Module1.avo((CDialog*) self, pMsg);
   }
 
-  internal static unsafe AFX_MSGMAP* MainGetMessageMap(CvivoApkInstallerDlg* self) => Module1.aqn();
+  internal static unsafe AFX_MSGMAP* MainGetMessageMap(CvivoApkInstallerDlg* self) => Module1.GetMainThisMessageMap();
 
   internal static unsafe HICON__* MainGetIcon(CvivoApkInstallerDlg* self) => (HICON__*) *(int*) ((long) (uint) self + 116L);
 
@@ -749,7 +749,7 @@ internal partial class Module1
   internal static unsafe uint InstallThreadProc(void* pParam)
   {
     // Thread entry: pParam is the dialog. Always returns 0.
-    Module1.art((CvivoApkInstallerDlg*) pParam);
+    Module1.InstallApk((CvivoApkInstallerDlg*) pParam);
     return 0;
   }
 

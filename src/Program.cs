@@ -82,13 +82,13 @@ internal unsafe partial class Module1
     Module1.apkHelper = (CAPKHelper*) Module1.@new(360U);
     // The lock event starts signalled: nobody holds the helper.
     *(int*) ((long) (uint) Module1.apkHelper + 356L) = Module1.CreateEventA(null, 1, 1, null);
-    Module1.RegisterCleanupA();
+    Module1.RegisterApkHelperCleanup();
     Module1.commander = (Commander*) Module1.@new(36U);
-    Module1.RegisterCleanupB();
+    Module1.RegisterCommanderCleanup();
   }
 
   // The helper's exit cleanup.
-  internal static void akm()
+  internal static void CleanupApkHelper()
   {
     Module1.ClearDevices(Module1.apkHelper);
     Module1.TidyDeviceVector((std.de*) ((long) (uint) Module1.apkHelper + 336L));
@@ -96,7 +96,7 @@ internal unsafe partial class Module1
   }
 
   // The Commander's exit cleanup: closes the pipe ends still open.
-  internal static void aop()
+  internal static void CleanupCommander()
   {
     foreach (long offset in new long[] { 0L, 12L, 16L, 20L })
     {
@@ -106,14 +106,14 @@ internal unsafe partial class Module1
   }
 
   // Frees what the device owns: its serial.
-  internal static void alt(tagDevice* device)
+  internal static void DestroyDevice(tagDevice* device)
   {
     Module1.delete((void*) *(int*) device);
     *(int*) device = 0;
   }
 
   // The install thread: runs adb install on the dialog's APK and shows what it printed.
-  internal static void art(CvivoApkInstallerDlg* self)
+  internal static void InstallApk(CvivoApkInstallerDlg* self)
   {
     Module1.DisableWindowInput((CWnd*) self);
     Commander* commander = Module1.commander;
@@ -152,13 +152,13 @@ internal unsafe partial class Module1
           Module1.MessageBoxA(*(int*) ((long) (uint) self + 32L), (sbyte*) text, null, 0U);
       }
       Module1.delete((void*) startup);
-      Module1.aop();
+      Module1.CleanupCommander();
     }
     Module1.EnableWindowInput((CWnd*) self);
   }
 
   // CAboutUsDlg's CRuntimeClass: the class name and the object size.
-  internal static CRuntimeClass* avr()
+  internal static CRuntimeClass* GetAboutUsRuntimeClass()
   {
     if (Module1.aboutRuntimeClass == null)
     {
@@ -172,9 +172,9 @@ internal unsafe partial class Module1
     return Module1.aboutRuntimeClass;
   }
 
-  internal static AFX_MSGMAP* ajo() => Module1.aboutMessageMap != null ? Module1.aboutMessageMap : (Module1.aboutMessageMap = Module1.BuildMessageMap(0x0113U, nameof (Module1.AboutHandleCloseMessage)));
+  internal static AFX_MSGMAP* GetAboutThisMessageMap() => Module1.aboutMessageMap != null ? Module1.aboutMessageMap : (Module1.aboutMessageMap = Module1.BuildMessageMap(0x0113U, nameof (Module1.AboutHandleCloseMessage)));
 
-  internal static AFX_MSGMAP* aqn() => Module1.mainMessageMap != null ? Module1.mainMessageMap : (Module1.mainMessageMap = Module1.BuildMessageMap(0x0037U, nameof (Module1.MainGetIcon)));
+  internal static AFX_MSGMAP* GetMainThisMessageMap() => Module1.mainMessageMap != null ? Module1.mainMessageMap : (Module1.mainMessageMap = Module1.BuildMessageMap(0x0037U, nameof (Module1.MainGetIcon)));
 
   // One entry and the zero entry that ends the map; no base map. pfn holds the handler's metadata
   // token, for ResolveFunctionPointer.

@@ -32,7 +32,7 @@ public unsafe class DeviceTests
     Module1.ClearDevices(Module1.apkHelper);
     Assert.Equal(0U, Module1.GetDeviceCount((std.de*) (DeviceTests.Helper + 336U)));
     Assert.Equal(0, Low.Get(DeviceTests.Helper, 352L));
-    // alt let go of the serial before the device was freed.
+    // DestroyDevice let go of the serial before the device was freed.
     Assert.Equal(0, Low.Get(first, 0L));
   }
 

@@ -26,7 +26,8 @@ public unsafe class ModuleTests
   {
     Assert.Equal(1, Module1.initialized);
     Assert.True(Module1.domainCount >= 1);
-    // akm and aop in the process list, DeleteAtExitLock in the domain's: the unload test sees each run.
+    // CleanupApkHelper and CleanupCommander in the process list, DeleteAtExitLock in the domain's:
+    // the unload test sees each run.
     Assert.Equal(2L, (IntPtr*) Module1.__onexitend_m - (IntPtr*) Module1.__onexitbegin_m);
     Assert.Equal(1L, (IntPtr*) Module1.__onexitend_app_domain - (IntPtr*) Module1.__onexitbegin_app_domain);
   }
