@@ -36,24 +36,24 @@ internal partial class Module1
 
   internal static void ClearDefaultDomainFlag() => Module1.isDefaultDomain = false;
 
-  internal static void ResetProgressStateA() => Module1.fp = default(g.Progress.State);
+  internal static void ResetProgressStateA() => Module1.fp = default(CrtImplementationDetails.Progress.State);
 
-  internal static void ResetProgressStateB() => Module1.fk = default(g.Progress.State);
+  internal static void ResetProgressStateB() => Module1.fk = default(CrtImplementationDetails.Progress.State);
 
-  internal static void ResetProgressStateC() => Module1.fs = default(g.Progress.State);
+  internal static void ResetProgressStateC() => Module1.fs = default(CrtImplementationDetails.Progress.State);
 
-  internal static void ResetProgressStateD() => Module1.ff = default(g.Progress.State);
+  internal static void ResetProgressStateD() => Module1.ff = default(CrtImplementationDetails.Progress.State);
 
-  internal static unsafe void InitializeDefaultDomain(g.LanguageSupport* self)
+  internal static unsafe void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* self)
   {
-    Module1.SetHandleText((i*) self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+    Module1.SetHandleText((gcroot*) self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
     Module1.InitializeNative();
   }
 
   [System.Diagnostics.DebuggerStepThrough]
-  internal static unsafe void RegisterUnloadEvents(g.LanguageSupport* self)
+  internal static unsafe void RegisterUnloadEvents(CrtImplementationDetails.LanguageSupport* self)
   {
-    Module1.SetHandleText((i*) self, "The C++ module failed to load during registration for the unload events.\n");
+    Module1.SetHandleText((gcroot*) self, "The C++ module failed to load during registration for the unload events.\n");
     Module1.AddUnloadHandlers(new System.EventHandler(Module1.OnDomainUnload));
   }
 
@@ -92,7 +92,7 @@ internal partial class Module1
 
   [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
   [System.Diagnostics.DebuggerStepThrough]
-  internal static unsafe void CleanupModule(g.LanguageSupport* self, System.Exception innerException)
+  internal static unsafe void CleanupModule(CrtImplementationDetails.LanguageSupport* self, System.Exception innerException)
   {
     try
     {
@@ -114,7 +114,7 @@ internal partial class Module1
 
   [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
   [System.Diagnostics.DebuggerStepThrough]
-  internal static unsafe void InitializeModule(g.LanguageSupport* self)
+  internal static unsafe void InitializeModule(CrtImplementationDetails.LanguageSupport* self)
   {
     bool counted = false;
     System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
@@ -122,7 +122,7 @@ internal partial class Module1
     {
       // The text set before each step becomes the message passed to ThrowModuleLoadException on
       // failure, naming the step that failed.
-      Module1.SetHandleText((i*) self, "The C++ module failed to load.\n");
+      Module1.SetHandleText((gcroot*) self, "The C++ module failed to load.\n");
       // The increment sits in a finally block of a prepared region so it cannot be cut short. Then
       // counted is true exactly when domainCount was raised, and cleanup undoes only that.
       System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
@@ -140,26 +140,26 @@ internal partial class Module1
     {
       if (counted)
         Module1.CleanupModule(self, ex);
-      Module1.ThrowModuleLoadException(Module1.GetHandleText((i*) self), ex);
+      Module1.ThrowModuleLoadException(Module1.GetHandleText((gcroot*) self), ex);
     }
     catch
     {
       if (counted)
         Module1.CleanupModule(self, (System.Exception) null);
-      Module1.ThrowModuleLoadException(Module1.GetHandleText((i*) self), (System.Exception) null);
+      Module1.ThrowModuleLoadException(Module1.GetHandleText((gcroot*) self), (System.Exception) null);
     }
   }
 
-  internal static unsafe g.LanguageSupport* ConstructLanguageSupport(g.LanguageSupport* self)
+  internal static unsafe CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* self)
   {
-    Module1.AllocateHandle((i*) self);
+    Module1.AllocateHandle((gcroot*) self);
     return self;
   }
 
-  internal static unsafe void DestroyLanguageSupport(g.LanguageSupport* self) => Module1.FreeHandle((i*) self);
+  internal static unsafe void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* self) => Module1.FreeHandle((gcroot*) self);
 
   [System.Diagnostics.DebuggerStepThrough]
-  internal static unsafe i* AllocateHandle(i* handle)
+  internal static unsafe gcroot* AllocateHandle(gcroot* handle)
   {
     // The handle starts with a null target and is stored as a 32-bit value. SetHandleText fills in
     // the target later.
@@ -169,7 +169,7 @@ internal partial class Module1
   }
 
   [System.Diagnostics.DebuggerStepThrough]
-  internal static unsafe void FreeHandle(i* handle)
+  internal static unsafe void FreeHandle(gcroot* handle)
   {
     GCHandle gcHandle = (GCHandle) new System.IntPtr(*(int*) handle);
     gcHandle.Free();
@@ -177,14 +177,14 @@ internal partial class Module1
   }
 
   [System.Diagnostics.DebuggerStepThrough]
-  internal static unsafe i* SetHandleText(i* handle, string t)
+  internal static unsafe gcroot* SetHandleText(gcroot* handle, string t)
   {
     GCHandle gcHandle = (GCHandle) new System.IntPtr(*(int*) handle);
     gcHandle.Target = (object) t;
     return handle;
   }
 
-  internal static unsafe string GetHandleText(i* handle)
+  internal static unsafe string GetHandleText(gcroot* handle)
   {
     GCHandle gcHandle = (GCHandle) new System.IntPtr(*(int*) handle);
     return (string) gcHandle.Target;
@@ -234,7 +234,7 @@ internal partial class Module1
   }
 
   [System.Diagnostics.DebuggerStepThrough]
-  internal static unsafe System.ValueType GetHandleTarget(g.o* handle)
+  internal static unsafe System.ValueType GetHandleTarget(CrtImplementationDetails.AtExitLock* handle)
   {
     uint value = (uint) *(int*) handle;
     // Zero means no handle and gives null.
@@ -244,7 +244,7 @@ internal partial class Module1
   }
 
   [System.Diagnostics.DebuggerStepThrough]
-  internal static System.ModuleHandle GetThisModuleHandle() => typeof (g.ThisModule).Module.ModuleHandle;
+  internal static System.ModuleHandle GetThisModuleHandle() => typeof (CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 
   [System.Diagnostics.DebuggerStepThrough]
   internal static unsafe delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
@@ -267,7 +267,7 @@ internal partial class Module1
       {
         *(int*) ((long) (uint) allocated + 4L) = 0;
         *(int*) ((long) (uint) allocated + 8L) = 1;
-        *(int*) allocated = Module1.avu(s);
+        *(int*) allocated = Module1.ConvertStringToBSTR(s);
         data = allocated;
       }
       else
@@ -276,7 +276,7 @@ internal partial class Module1
     }
     finally
     {
-      // If avu throws, constructed stays false and the block is freed here.
+      // If ConvertStringToBSTR throws, constructed stays false and the block is freed here.
       if (!constructed)
         Module1.delete((void*) allocated);
     }
@@ -307,7 +307,7 @@ internal partial class Module1
         Module1.SysFreeString(wideString);
       uint dataA = (uint) *(int*) ((long) (uint) self + 4L);
       if (dataA != 0U)
-        Module1.avt(dataA);
+        Module1.DeleteArray(dataA);
       Module1.delete((void*) self);
     }
     return references;
@@ -329,7 +329,7 @@ internal partial class Module1
       if (27U == key || 13U == key)
         return 1;
     }
-    return Module1.avo((CDialog*) self, pMsg);
+    return Module1.DialogPreTranslateMessage((CDialog*) self, pMsg);
   }
 
   internal static unsafe AFX_MSGMAP* AboutGetMessageMap(CAboutUsDlg* self) => Module1.GetAboutThisMessageMap();
@@ -342,7 +342,7 @@ internal partial class Module1
     return 0;
   }
 
-  internal static unsafe int CreateFromTemplate(CDialog* self, uint nIDTemplate, CWnd* pParentWnd) => Module1.ajs(self, (ushort) nIDTemplate, pParentWnd);
+  internal static unsafe int CreateFromTemplate(CDialog* self, uint nIDTemplate, CWnd* pParentWnd) => Module1.DialogCreate(self, (ushort) nIDTemplate, pParentWnd);
 
   internal static unsafe void EnableWindowInput(CWnd* self) => Module1.EnableWindow(*(int*) ((long) (uint) self + 32L), 1);
 
@@ -370,20 +370,20 @@ internal partial class Module1
   {
   }
 
-  internal static unsafe sbyte* LogicErrorWhat(std.logic_error* self) => Module1.asm((std.ae*) ((long) (uint) self + 12L));
+  internal static unsafe sbyte* LogicErrorWhat(std.logic_error* self) => Module1.c_str((std.basic_string*) ((long) (uint) self + 12L));
 
   internal static unsafe void RegisterApkHelperCleanup() => Module1._atexit_m(&Module1.CleanupApkHelper);
 
   internal static unsafe void ClearDevices(CAPKHelper* self)
   {
     *(int*) ((long) (uint) self + 352L) = 0;
-    std.de* devices = (std.de*) ((long) (uint) self + 336L);
+    std.device_vector* devices = (std.device_vector*) ((long) (uint) self + 336L);
     uint first = (uint) *(int*) ((long) (uint) devices + 4L);
     int index = (first == 0U ? 0 : *(int*) ((long) (uint) devices + 8L) - (int) first >> 2) - 1;
     // Devices are freed from last to first. Null entries are skipped.
     for (; index >= 0; --index)
     {
-      tagDevice* device = (tagDevice*) *(int*) Module1.amt(devices, (uint) index);
+      tagDevice* device = (tagDevice*) *(int*) Module1.DeviceAt(devices, (uint) index);
       if (device != null)
       {
         Module1.DestroyDevice(device);
@@ -416,7 +416,7 @@ internal partial class Module1
     if (Module1.WaitForSingleObject(*(int*) ((long) (uint) self + 356L), 1U) == 258U)
       return false;
     Module1.ResetEvent(*(int*) ((long) (uint) self + 356L));
-    std.de* devices = (std.de*) ((long) (uint) self + 336L);
+    std.device_vector* devices = (std.device_vector*) ((long) (uint) self + 336L);
     uint first = (uint) *(int*) ((long) (uint) devices + 4L);
     int count = first == 0U ? 0 : *(int*) ((long) (uint) devices + 8L) - (int) first >> 2;
     // Rejects a negative index or one at or past the count. The event must be set again on every
@@ -426,13 +426,13 @@ internal partial class Module1
       Module1.SetEvent(*(int*) ((long) (uint) self + 356L));
       return false;
     }
-    tagDevice** device = Module1.amt(devices, (uint) nIndex);
+    tagDevice** device = Module1.DeviceAt(devices, (uint) nIndex);
     *(int*) ((long) (uint) self + 352L) = *(int*) device;
     Module1.SetEvent(*(int*) ((long) (uint) self + 356L));
     return true;
   }
 
-  internal static unsafe sbyte* GetStringBuffer(ATL.db* self, int nMinBufferLength)
+  internal static unsafe sbyte* GetStringBuffer(ATL.CSimpleStringT* self, int nMinBufferLength)
   {
     ATL.CStringData* stringData = (ATL.CStringData*) ((long) *(int*) self - 16L);
     // True when the buffer is shared (reference count above 1) or smaller than nMinBufferLength.
@@ -442,7 +442,7 @@ internal partial class Module1
     return (sbyte*) *(int*) self;
   }
 
-  internal static unsafe void TidyDeviceVector(std.de* self)
+  internal static unsafe void TidyDeviceVector(std.device_vector* self)
   {
     uint first = (uint) *(int*) ((long) (uint) self + 4L);
     // Frees only the pointer array. The devices it points to are freed by ClearDevices.
@@ -453,21 +453,21 @@ internal partial class Module1
     *(int*) ((long) (uint) self + 12L) = 0;
   }
 
-  internal static unsafe uint GetDeviceCount(std.de* self)
+  internal static unsafe uint GetDeviceCount(std.device_vector* self)
   {
     uint first = (uint) *(int*) ((long) (uint) self + 4L);
     // End minus begin in 4-byte slots: begin 0x1000 and end 0x100C give 3. A null begin gives 0.
     return first == 0U ? 0U : (uint) (*(int*) ((long) (uint) self + 8L) - (int) first) >> 2;
   }
 
-  internal static unsafe std.dg._Node** NodeLeft(std.dg._Node* _Pnode) => (std.dg._Node**) _Pnode;
+  internal static unsafe std.tree_node._Node** NodeLeft(std.tree_node._Node* _Pnode) => (std.tree_node._Node**) _Pnode;
 
-  internal static unsafe std.dg._Node** NodeRight(std.dg._Node* _Pnode) => (std.dg._Node**) ((long) (uint) _Pnode + 8L);
+  internal static unsafe std.tree_node._Node** NodeRight(std.tree_node._Node* _Pnode) => (std.tree_node._Node**) ((long) (uint) _Pnode + 8L);
 
-  internal static unsafe std.dg._Node** TreeRoot(std.cv* self) => (std.dg._Node**) ((long) *(int*) ((long) (uint) self + 4L) + 4L);
+  internal static unsafe std.tree_node._Node** TreeRoot(std.tree* self) => (std.tree_node._Node**) ((long) *(int*) ((long) (uint) self + 4L) + 4L);
 
   internal static unsafe tagDevice** FillDevices(
-    std.de* self,
+    std.device_vector* self,
     tagDevice** _Ptr,
     uint _Count,
     tagDevice** _Val)
@@ -489,7 +489,7 @@ internal partial class Module1
     return (tagDevice**) ((int) (_Count * 4U) + (long) (uint) start);
   }
 
-  internal static unsafe void GrowStringBuffer(ATL.db* self, int nLength)
+  internal static unsafe void GrowStringBuffer(ATL.CSimpleStringT* self, int nLength)
   {
     ATL.CStringData* stringData = (ATL.CStringData*) ((long) *(int*) self - 16L);
     int dataLength = *(int*) ((long) (uint) stringData + 4L);
@@ -498,7 +498,7 @@ internal partial class Module1
     // A shared buffer is always copied into a new one, even if it is big enough.
     if ((byte) (*(int*) ((long) (uint) stringData + 12L) > 1 ? 1 : 0) != 0)
     {
-      Module1.anz(self, nLength);
+      Module1.ForkString(self, nLength);
     }
     else
     {
@@ -511,25 +511,25 @@ internal partial class Module1
       int newLength = current <= 1024 ? current << 1 : current + 1024;
       if (newLength < nLength)
         newLength = nLength;
-      Module1.aoa(self, newLength);
+      Module1.ReallocateString(self, newLength);
     }
   }
 
-  internal static unsafe sbyte* NodeValue(std.dg._Node* _Pnode) => (sbyte*) ((long) (uint) _Pnode + 68L);
+  internal static unsafe sbyte* NodeValue(std.tree_node._Node* _Pnode) => (sbyte*) ((long) (uint) _Pnode + 68L);
 
-  internal static unsafe std.dg._Node** NodeParent(std.dg._Node* _Pnode) => (std.dg._Node**) ((long) (uint) _Pnode + 4L);
+  internal static unsafe std.tree_node._Node** NodeParent(std.tree_node._Node* _Pnode) => (std.tree_node._Node**) ((long) (uint) _Pnode + 4L);
 
-  internal static unsafe void DeallocateNode(std.dh* self, std.dg._Node* _Ptr, uint __unnamed001) => Module1.delete((void*) _Ptr);
+  internal static unsafe void DeallocateNode(std.node_allocator* self, std.tree_node._Node* _Ptr, uint __unnamed001) => Module1.delete((void*) _Ptr);
 
-  internal static unsafe void DeallocateDevices(std.df* self, tagDevice** _Ptr, uint __unnamed001) => Module1.delete((void*) _Ptr);
+  internal static unsafe void DeallocateDevices(std.device_allocator* self, tagDevice** _Ptr, uint __unnamed001) => Module1.delete((void*) _Ptr);
 
   /// <summary>
   /// The code is E_OUTOFMEMORY.
   /// </summary>
-  internal static void ThrowOutOfMemory() => Module1.akj(-2147024882);
+  internal static void ThrowOutOfMemory() => Module1.AtlThrow(-2147024882);
 
   internal static unsafe tagDevice** CopyDevices(
-    std.de* self,
+    std.device_vector* self,
     tagDevice** _First,
     tagDevice** _Last,
     tagDevice** _Ptr)
@@ -624,13 +624,13 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe uint GetHandleCount(std.dx* self)
+  internal static unsafe uint GetHandleCount(std.handle_vector* self)
   {
     uint first = (uint) *(int*) ((long) (uint) self + 4L);
     return first == 0U ? 0U : (uint) (*(int*) ((long) (uint) self + 8L) - (int) first) >> 2;
   }
 
-  internal static unsafe void** FillHandles(std.dx* self, void** _Ptr, uint _Count, void** _Val)
+  internal static unsafe void** FillHandles(std.handle_vector* self, void** _Ptr, uint _Count, void** _Val)
   {
     void** start = _Ptr;
     uint remaining = _Count;
@@ -648,9 +648,9 @@ internal partial class Module1
     return (void**) ((int) (_Count * 4U) + (long) (uint) start);
   }
 
-  internal static unsafe void DeallocateHandles(std.dy* self, void** _Ptr, uint __unnamed001) => Module1.delete((void*) _Ptr);
+  internal static unsafe void DeallocateHandles(std.handle_allocator* self, void** _Ptr, uint __unnamed001) => Module1.delete((void*) _Ptr);
 
-  internal static unsafe void** CopyHandles(std.dx* self, void** _First, void** _Last, void** _Ptr)
+  internal static unsafe void** CopyHandles(std.handle_vector* self, void** _First, void** _Last, void** _Ptr)
   {
     int count = (int) ((long) (uint) _Last - (long) (uint) _First >> 2);
     int bytes = count * 4;
@@ -692,7 +692,7 @@ internal partial class Module1
     return result;
   }
 
-  internal static unsafe void DestroyApp(CvivoApkInstallerApp* self) => Module1.ayh((CWinApp*) self);
+  internal static unsafe void DestroyApp(CvivoApkInstallerApp* self) => Module1.DestroyWinApp((CWinApp*) self);
 
   internal static unsafe void GdiplusFree(void* in_pVoid) => Module1.GdipFree(in_pVoid);
 
@@ -732,7 +732,7 @@ internal partial class Module1
       if (27U == key || 13U == key)
         return 1;
     }
-    return Module1.avo((CDialog*) self, pMsg);
+    return Module1.DialogPreTranslateMessage((CDialog*) self, pMsg);
   }
 
   internal static unsafe AFX_MSGMAP* MainGetMessageMap(CvivoApkInstallerDlg* self) => Module1.GetMainThisMessageMap();
@@ -743,7 +743,7 @@ internal partial class Module1
   {
     // Lets the window receive dropped files.
     Module1.DragAcceptFiles(*(int*) ((long) (uint) self + 32L), 1);
-    Module1.aut((CWnd*) self);
+    Module1.CallWndBase((CWnd*) self);
   }
 
   internal static unsafe uint InstallThreadProc(void* pParam)

@@ -13,10 +13,10 @@ internal unsafe partial class Module1
   internal static int initialized;
   internal static int unloaded;
   internal static int domainCount;
-  internal static g.Progress.State fp;
-  internal static g.Progress.State fk;
-  internal static g.Progress.State fs;
-  internal static g.Progress.State ff;
+  internal static CrtImplementationDetails.Progress.State fp;
+  internal static CrtImplementationDetails.Progress.State fk;
+  internal static CrtImplementationDetails.Progress.State fs;
+  internal static CrtImplementationDetails.Progress.State ff;
   // The at-exit lists are kept as void*: Mono aborts on fields typed delegate*<void>*.
   internal static void* __onexitbegin_m;
   internal static void* __onexitend_m;
@@ -33,7 +33,7 @@ internal unsafe partial class Module1
   // The module constructor: loads the module through a LanguageSupport block.
   static Module1()
   {
-    g.LanguageSupport languageSupport;
+    CrtImplementationDetails.LanguageSupport languageSupport;
     Module1.ConstructLanguageSupport(&languageSupport);
     try
     {
@@ -66,7 +66,7 @@ internal unsafe partial class Module1
     foreach (string path in args)
     {
       byte[] bytes = System.Text.Encoding.Default.GetBytes(path + "\0");
-      Marshal.Copy(bytes, 0, (System.IntPtr) Module1.GetStringBuffer((ATL.db*) ((long) (uint) dialog + 120L), bytes.Length), bytes.Length);
+      Marshal.Copy(bytes, 0, (System.IntPtr) Module1.GetStringBuffer((ATL.CSimpleStringT*) ((long) (uint) dialog + 120L), bytes.Length), bytes.Length);
       System.Threading.Thread thread = new System.Threading.Thread(() => Module1.InstallThreadProc(dialog));
       thread.Start();
       thread.Join();
@@ -91,7 +91,7 @@ internal unsafe partial class Module1
   internal static void CleanupApkHelper()
   {
     Module1.ClearDevices(Module1.apkHelper);
-    Module1.TidyDeviceVector((std.de*) ((long) (uint) Module1.apkHelper + 336L));
+    Module1.TidyDeviceVector((std.device_vector*) ((long) (uint) Module1.apkHelper + 336L));
     Module1.CloseHandle(*(int*) ((long) (uint) Module1.apkHelper + 356L));
   }
 

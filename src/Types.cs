@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct tagDevice { }
 
-// +32 hwnd, +116 icon, +120 the APK path (ATL.db).
+// +32 hwnd, +116 icon, +120 the APK path (ATL.CSimpleStringT).
 [StructLayout(LayoutKind.Sequential, Size = 124)]
 internal struct CvivoApkInstallerDlg { }
 
@@ -18,7 +18,7 @@ internal struct CvivoApkInstallerApp { }
 [StructLayout(LayoutKind.Sequential, Size = 124)]
 internal struct CAboutUsDlg { }
 
-// +336 device vector (std.de), +352 selected device, +356 lock event.
+// +336 device vector (std.device_vector), +352 selected device, +356 lock event.
 [StructLayout(LayoutKind.Sequential, Size = 360)]
 internal struct CAPKHelper { }
 
@@ -41,15 +41,15 @@ internal struct tagMSG { }
 
 // A GCHandle kept as a 32-bit value.
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct i { }
+internal struct gcroot { }
 
-namespace g
+namespace CrtImplementationDetails
 {
   [StructLayout(LayoutKind.Sequential, Size = 4)]
   internal struct LanguageSupport { }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
-  internal struct o { }
+  internal struct AtExitLock { }
 
   internal struct ThisModule { }
 

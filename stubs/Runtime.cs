@@ -7,8 +7,8 @@ internal enum __enative_startup_state { __uninitialized, __initializing, __initi
 
 internal unsafe partial class Module1
 {
-  // The at-exit lock: a GCHandle kept in a g.o slot.
-  private static g.o* atExitLock;
+  // The at-exit lock: a GCHandle kept in a CrtImplementationDetails.AtExitLock slot.
+  private static CrtImplementationDetails.AtExitLock* atExitLock;
   private static byte* heapNext;
   private static byte* heapEnd;
   private static readonly Dictionary<uint, Stack<uint>> freeBlocks = new Dictionary<uint, Stack<uint>>();
@@ -19,7 +19,7 @@ internal unsafe partial class Module1
   [DllImport("libc")]
   private static extern int munmap(void* address, ulong length);
 
-  internal static void InitializeLanguageSupport(g.LanguageSupport* self)
+  internal static void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* self)
   {
     if (!Module1.IsSafeForManagedCode())
       throw new System.InvalidOperationException("Managed code may not run under the loader lock.");
@@ -115,7 +115,7 @@ internal unsafe partial class Module1
   internal static void InitializeAtExitLock()
   {
     if (Module1.atExitLock == null)
-      Module1.atExitLock = (g.o*) Module1.@new(4U);
+      Module1.atExitLock = (CrtImplementationDetails.AtExitLock*) Module1.@new(4U);
     *(int*) Module1.atExitLock = (int) GCHandle.ToIntPtr(GCHandle.Alloc(new object()));
   }
 

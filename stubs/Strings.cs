@@ -14,30 +14,30 @@ namespace std
 {
   // std::string: +4 the text, or a pointer to it from capacity 16 up; +20 length, +24 capacity.
   [StructLayout(LayoutKind.Sequential, Size = 28)]
-  internal struct ae { }
+  internal struct basic_string { }
 
-  // +12 the message (ae).
+  // +12 the message (basic_string).
   [StructLayout(LayoutKind.Sequential, Size = 40)]
   internal struct logic_error { }
 
-  // vector<tagDevice*>: +4 begin, +8 end, +12 capacity; dx is vector<void*> alike.
+  // vector<tagDevice*>: +4 begin, +8 end, +12 capacity; handle_vector is vector<void*> alike.
   [StructLayout(LayoutKind.Sequential, Size = 16)]
-  internal struct de { }
+  internal struct device_vector { }
 
   [StructLayout(LayoutKind.Sequential, Size = 16)]
-  internal struct dx { }
+  internal struct handle_vector { }
 
-  internal struct df { }
+  internal struct device_allocator { }
 
-  internal struct dh { }
+  internal struct node_allocator { }
 
-  internal struct dy { }
+  internal struct handle_allocator { }
 
   // A tree: +4 head node.
   [StructLayout(LayoutKind.Sequential, Size = 12)]
-  internal struct cv { }
+  internal struct tree { }
 
-  internal struct dg
+  internal struct tree_node
   {
     // +0 left, +4 parent, +8 right, +68 value.
     [StructLayout(LayoutKind.Sequential, Size = 72)]
@@ -49,7 +49,7 @@ namespace ATL
 {
   // CString: +0 the text, behind a 16-byte CStringData.
   [StructLayout(LayoutKind.Sequential, Size = 4)]
-  internal struct db { }
+  internal struct CSimpleStringT { }
 
   // +0 string manager, +4 length, +8 allocated, +12 references.
   [StructLayout(LayoutKind.Sequential, Size = 16)]
@@ -63,7 +63,7 @@ namespace ATL
 internal unsafe partial class Module1
 {
   // A BSTR: UTF-16 text on the low heap with its byte length in the 4 bytes before it.
-  internal static int avu(sbyte* s)
+  internal static int ConvertStringToBSTR(sbyte* s)
   {
     string text = new string(s);
     byte* block = (byte*) Module1.@new((uint) (text.Length * 2 + 6));
@@ -78,17 +78,17 @@ internal unsafe partial class Module1
       Module1.delete((void*) (bstr - 4U));
   }
 
-  internal static void avt(uint block) => Module1.delete((void*) block);
+  internal static void DeleteArray(uint block) => Module1.delete((void*) block);
 
-  internal static void akj(int hr) => throw Marshal.GetExceptionForHR(hr);
+  internal static void AtlThrow(int hr) => throw Marshal.GetExceptionForHR(hr);
 
-  internal static void _com_issue_error(int hr) => Module1.akj(hr);
+  internal static void _com_issue_error(int hr) => Module1.AtlThrow(hr);
 
   // Copies a shared CString buffer into a private one of nLength characters.
-  internal static void anz(ATL.db* self, int nLength) => Module1.aoa(self, nLength);
+  internal static void ForkString(ATL.CSimpleStringT* self, int nLength) => Module1.ReallocateString(self, nLength);
 
   // Moves the text into a new private block of nLength characters; the old block loses a reference.
-  internal static void aoa(ATL.db* self, int nLength)
+  internal static void ReallocateString(ATL.CSimpleStringT* self, int nLength)
   {
     uint old = (uint) (*(int*) self - 16);
     int length = *(int*) ((long) old + 4L);
@@ -108,12 +108,12 @@ internal unsafe partial class Module1
   internal static int RegCloseKey(uint key) => key - 0x80000000U <= 6U ? 0 : 6;
 
   // vector::operator[] with its range check.
-  internal static tagDevice** amt(std.de* self, uint index)
+  internal static tagDevice** DeviceAt(std.device_vector* self, uint index)
   {
     if (index >= Module1.GetDeviceCount(self))
       Module1._invalid_parameter_noinfo();
     return (tagDevice**) ((long) *(int*) ((long) (uint) self + 4L) + (long) index * 4L);
   }
 
-  internal static sbyte* asm(std.ae* self) => *(int*) ((long) (uint) self + 24L) >= 16 ? (sbyte*) *(int*) ((long) (uint) self + 4L) : (sbyte*) ((long) (uint) self + 4L);
+  internal static sbyte* c_str(std.basic_string* self) => *(int*) ((long) (uint) self + 24L) >= 16 ? (sbyte*) *(int*) ((long) (uint) self + 4L) : (sbyte*) ((long) (uint) self + 4L);
 }

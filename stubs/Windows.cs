@@ -59,7 +59,7 @@ internal unsafe partial class Module1
   }
 
   // CDialog::Create: makes the window and keeps its hwnd at +32.
-  internal static int ajs(CDialog* self, ushort nIDTemplate, CWnd* pParentWnd)
+  internal static int DialogCreate(CDialog* self, ushort nIDTemplate, CWnd* pParentWnd)
   {
     *(int*) ((long) (uint) self + 32L) = Module1.AddHandle(new Window());
     return 1;
@@ -91,7 +91,7 @@ internal unsafe partial class Module1
 
   // CDialog::PreTranslateMessage: as a dialog does, key messages (256 to 264) for its window are
   // answered, and an Escape or Enter key-down closes it.
-  internal static int avo(CDialog* self, tagMSG* pMsg)
+  internal static int DialogPreTranslateMessage(CDialog* self, tagMSG* pMsg)
   {
     int hwnd = *(int*) ((long) (uint) self + 32L);
     uint message = (uint) *(int*) ((long) (uint) pMsg + 4L);
@@ -104,12 +104,12 @@ internal unsafe partial class Module1
   }
 
   // The base class call after DragAcceptFiles: nothing more to set up here.
-  internal static void aut(CWnd* self)
+  internal static void CallWndBase(CWnd* self)
   {
   }
 
   // CWinApp's destructor: the app lets go of its main window.
-  internal static void ayh(CWinApp* self) => *(int*) ((long) (uint) self + 28L) = 0;
+  internal static void DestroyWinApp(CWinApp* self) => *(int*) ((long) (uint) self + 28L) = 0;
 
   internal static Gdiplus.Status GdipDrawImageRectI(int graphics, Gdiplus.GpImage* image, int x, int y, int width, int height) => graphics == 0 || image == null ? Gdiplus.Status.InvalidParameter : Gdiplus.Status.Ok;
 

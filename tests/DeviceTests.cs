@@ -30,7 +30,7 @@ public unsafe class DeviceTests
     Module1.SetEvent(lockEvent);
     uint first = (uint) Low.Get(devices, 0L);
     Module1.ClearDevices(Module1.apkHelper);
-    Assert.Equal(0U, Module1.GetDeviceCount((std.de*) (DeviceTests.Helper + 336U)));
+    Assert.Equal(0U, Module1.GetDeviceCount((std.device_vector*) (DeviceTests.Helper + 336U)));
     Assert.Equal(0, Low.Get(DeviceTests.Helper, 352L));
     // DestroyDevice let go of the serial before the device was freed.
     Assert.Equal(0, Low.Get(first, 0L));
@@ -47,8 +47,8 @@ public unsafe class DeviceTests
   [Fact]
   public void DeviceAndHandleVectorsCountFillAndMove()
   {
-    DeviceTests.CheckVector(vector => Module1.GetDeviceCount((std.de*) vector), (vector, at, count, value) => (uint) Module1.FillDevices((std.de*) vector, (tagDevice**) at, count, (tagDevice**) value), (vector, first, last, to) => (uint) Module1.CopyDevices((std.de*) vector, (tagDevice**) first, (tagDevice**) last, (tagDevice**) to), (first, last, end) => (uint) Module1.CopyDevicesBackward((tagDevice**) first, (tagDevice**) last, (tagDevice**) end));
-    DeviceTests.CheckVector(vector => Module1.GetHandleCount((std.dx*) vector), (vector, at, count, value) => (uint) Module1.FillHandles((std.dx*) vector, (void**) at, count, (void**) value), (vector, first, last, to) => (uint) Module1.CopyHandles((std.dx*) vector, (void**) first, (void**) last, (void**) to), (first, last, end) => (uint) Module1.CopyHandlesBackward((void**) first, (void**) last, (void**) end));
+    DeviceTests.CheckVector(vector => Module1.GetDeviceCount((std.device_vector*) vector), (vector, at, count, value) => (uint) Module1.FillDevices((std.device_vector*) vector, (tagDevice**) at, count, (tagDevice**) value), (vector, first, last, to) => (uint) Module1.CopyDevices((std.device_vector*) vector, (tagDevice**) first, (tagDevice**) last, (tagDevice**) to), (first, last, end) => (uint) Module1.CopyDevicesBackward((tagDevice**) first, (tagDevice**) last, (tagDevice**) end));
+    DeviceTests.CheckVector(vector => Module1.GetHandleCount((std.handle_vector*) vector), (vector, at, count, value) => (uint) Module1.FillHandles((std.handle_vector*) vector, (void**) at, count, (void**) value), (vector, first, last, to) => (uint) Module1.CopyHandles((std.handle_vector*) vector, (void**) first, (void**) last, (void**) to), (first, last, end) => (uint) Module1.CopyHandlesBackward((void**) first, (void**) last, (void**) end));
   }
 
   private static void CheckVector(Count count, Fill fill, Copy copy, CopyBackward copyBackward)

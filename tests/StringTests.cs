@@ -19,7 +19,7 @@ public unsafe class StringTests
     Assert.Equal(0, Low.Get(bstr, 0L));
   }
 
-  private static ATL.db* CString(string text, int allocated, int references)
+  private static ATL.CSimpleStringT* CString(string text, int allocated, int references)
   {
     uint data = Low.Block((uint) (17 + allocated));
     Low.Set(data, 4L, text.Length);
@@ -28,7 +28,7 @@ public unsafe class StringTests
     Marshal.Copy(System.Text.Encoding.ASCII.GetBytes(text), 0, (IntPtr) (data + 16U), text.Length);
     uint self = Low.Block(4U);
     Low.Set(self, 0L, (int) data + 16);
-    return (ATL.db*) self;
+    return (ATL.CSimpleStringT*) self;
   }
 
   private static int Allocated(sbyte* text) => Low.Get((uint) text - 16U, 8L);
@@ -36,14 +36,14 @@ public unsafe class StringTests
   [Fact]
   public void GetStringBufferGivesAPrivateBufferThatIsBigEnough()
   {
-    ATL.db* big = StringTests.CString("abc", 10, 1);
+    ATL.CSimpleStringT* big = StringTests.CString("abc", 10, 1);
     Assert.Equal(*(int*) big, (int) Module1.GetStringBuffer(big, 8));
     sbyte* grown = Module1.GetStringBuffer(StringTests.CString("abc", 600, 1), 700);
     Assert.Equal(1200, StringTests.Allocated(grown));
     Assert.Equal("abc", new string(grown));
     Assert.Equal(3024, StringTests.Allocated(Module1.GetStringBuffer(StringTests.CString("abc", 2000, 1), 2100)));
     Assert.Equal(50, StringTests.Allocated(Module1.GetStringBuffer(StringTests.CString("abc", 10, 1), 50)));
-    ATL.db* shared = StringTests.CString("abc", 10, 2);
+    ATL.CSimpleStringT* shared = StringTests.CString("abc", 10, 2);
     uint old = (uint) *(int*) shared;
     sbyte* copy = Module1.GetStringBuffer(shared, 5);
     Assert.NotEqual(old, (uint) copy);
