@@ -5,29 +5,23 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool IsSafeForManagedCode()
   {
-    int dllMainReasonSet;
     // uint.MaxValue marks a reason that was never recorded.
-    dllMainReasonSet = ((uint) Module1.__native_dllmain_reason != uint.MaxValue ? 1 : 0);
-    if ((byte) dllMainReasonSet == 0)
+    if (Module1.__native_dllmain_reason == uint.MaxValue)
       return true;
-    int vcclritReasonSet;
-    vcclritReasonSet = ((uint) Module1.__native_vcclrit_reason != uint.MaxValue ? 1 : 0);
     // With a DllMain reason of 0 or 1 and no vcclrit reason, managed code must not run.
-    return (byte) vcclritReasonSet != 0 || (uint) Module1.__native_dllmain_reason != 1U && (uint) Module1.__native_dllmain_reason != 0U;
+    return Module1.__native_vcclrit_reason != uint.MaxValue || Module1.__native_dllmain_reason != 1U && Module1.__native_dllmain_reason != 0U;
   }
 
   internal static unsafe int KeepAliveNoOp(void* cookie)
   {
-    System.GC.KeepAlive((object) int.MaxValue);
+    System.GC.KeepAlive(int.MaxValue);
     return 0;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool NeedsInitialization()
   {
-    int needed;
-    needed = Module1.HasPerProcess() && !Module1.initializedPerProcess || Module1.HasNative() && !Module1.initializedNative && Module1.__native_startup_state == default(__enative_startup_state) ? 1 : 0;
-    return (byte) needed != 0;
+    return Module1.HasPerProcess() && !Module1.initializedPerProcess || Module1.HasNative() && !Module1.initializedNative && Module1.__native_startup_state == default(__enative_startup_state);
   }
 
   internal static void ClearInitializedMarker() => Module1.initialized = 0;
@@ -83,9 +77,9 @@ internal partial class Module1
     if (Module1.initialized == 0 || System.Threading.Interlocked.Exchange(ref Module1.unloaded, 1) != 0)
       return;
     // The exit callback runs for every domain. ExitNative runs only when domainCount reaches zero.
-    int lastReference = System.Threading.Interlocked.Decrement(ref Module1.domainCount) == 0 ? 1 : 0;
+    bool lastReference = System.Threading.Interlocked.Decrement(ref Module1.domainCount) == 0;
     Module1._app_exit_callback();
-    if ((byte) lastReference == 0)
+    if (!lastReference)
       return;
     Module1.ExitNative();
   }
@@ -96,9 +90,9 @@ internal partial class Module1
   {
     try
     {
-      int lastReference = System.Threading.Interlocked.Decrement(ref Module1.domainCount) == 0 ? 1 : 0;
+      bool lastReference = System.Threading.Interlocked.Decrement(ref Module1.domainCount) == 0;
       Module1.RunAppExitCallback();
-      if (lastReference == 0)
+      if (!lastReference)
         return;
       Module1.ExitNative();
     }
@@ -108,7 +102,7 @@ internal partial class Module1
     }
     catch
     {
-      Module1.ThrowNestedModuleLoadException(innerException, (System.Exception) null);
+      Module1.ThrowNestedModuleLoadException(innerException, null);
     }
   }
 
@@ -145,8 +139,8 @@ internal partial class Module1
     catch
     {
       if (counted)
-        Module1.CleanupModule(self, (System.Exception) null);
-      Module1.ThrowModuleLoadException(Module1.GetHandleText((gcroot*) self), (System.Exception) null);
+        Module1.CleanupModule(self, null);
+      Module1.ThrowModuleLoadException(Module1.GetHandleText((gcroot*) self), null);
     }
   }
 
@@ -163,7 +157,7 @@ internal partial class Module1
   {
     // The handle starts with a null target and is stored as a 32-bit value. SetHandleText fills in
     // the target later.
-    System.IntPtr allocated = (System.IntPtr) GCHandle.Alloc((object) null);
+    System.IntPtr allocated = (System.IntPtr) GCHandle.Alloc(null);
     *(int*) handle = (int) (void*) allocated;
     return handle;
   }
@@ -180,7 +174,7 @@ internal partial class Module1
   internal static unsafe gcroot* SetHandleText(gcroot* handle, string t)
   {
     GCHandle gcHandle = (GCHandle) new System.IntPtr(*(int*) handle);
-    gcHandle.Target = (object) t;
+    gcHandle.Target = t;
     return handle;
   }
 
@@ -204,9 +198,8 @@ internal partial class Module1
   [System.Diagnostics.DebuggerStepThrough]
   internal static unsafe int _initatexit_m()
   {
-    bool ready = true;
     int result = 0;
-    if (Module1.EnsureAtExitReady() == ready)
+    if (Module1.EnsureAtExitReady())
     {
       // 128 bytes hold 32 four-byte function pointers. Begin equal to end marks an empty list, and
       // the pointer is kept encoded.
@@ -222,8 +215,7 @@ internal partial class Module1
   [System.Diagnostics.DebuggerStepThrough]
   internal static unsafe int _initatexit_app_domain()
   {
-    bool ready = true;
-    if (Module1.EnsureAtExitReady() == ready)
+    if (Module1.EnsureAtExitReady())
     {
       System.IntPtr buffer = Marshal.AllocHGlobal(128);
       Module1.__onexitbegin_app_domain = (delegate*<void>*) Module1._encode_pointer(buffer.ToPointer());
@@ -239,8 +231,8 @@ internal partial class Module1
     uint value = (uint) *(int*) handle;
     // Zero means no handle and gives null.
     if (value != 0U)
-      return (System.ValueType) GCHandle.FromIntPtr(new System.IntPtr(value));
-    return (System.ValueType) null;
+      return GCHandle.FromIntPtr(new System.IntPtr(value));
+    return null;
   }
 
   [System.Diagnostics.DebuggerStepThrough]
@@ -249,11 +241,9 @@ internal partial class Module1
   [System.Diagnostics.DebuggerStepThrough]
   internal static unsafe delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
   {
-    System.IntPtr functionPointer;
     // The pointer value is really a metadata token, resolved in this module.
     System.RuntimeMethodHandle methodHandle = Module1.GetThisModuleHandle().ResolveMethodHandle((int) methodToken);
-    functionPointer = methodHandle.GetFunctionPointer();
-    return (delegate*<void*>) functionPointer.ToPointer();
+    return (delegate*<void*>) methodHandle.GetFunctionPointer().ToPointer();
   }
 
   internal static unsafe _bstr_t* CreateBstr(_bstr_t* self, sbyte* s)
@@ -290,7 +280,7 @@ internal partial class Module1
   internal static unsafe void ReleaseBstr(_bstr_t* self)
   {
     uint data = (uint) *(int*) self;
-    if ((int) data == 0)
+    if (data == 0U)
       return;
     Module1.ReleaseBstrData((_bstr_t.Data_t*) data);
     *(int*) self = 0;
@@ -305,9 +295,9 @@ internal partial class Module1
       uint wideString = (uint) *(int*) self;
       if (wideString != 0U)
         Module1.SysFreeString(wideString);
-      uint dataA = (uint) *(int*) ((long) (uint) self + 4L);
-      if (dataA != 0U)
-        Module1.DeleteArray(dataA);
+      uint narrowString = (uint) *(int*) ((long) (uint) self + 4L);
+      if (narrowString != 0U)
+        Module1.DeleteArray(narrowString);
       Module1.delete((void*) self);
     }
     return references;
@@ -472,9 +462,8 @@ internal partial class Module1
     uint _Count,
     tagDevice** _Val)
   {
-    tagDevice** start = _Ptr;
     uint remaining = _Count;
-    tagDevice** cursor = start;
+    tagDevice** cursor = _Ptr;
     // Writes _Count copies of *_Val. A count of zero writes nothing and returns _Ptr.
     if (0U < _Count)
     {
@@ -486,7 +475,7 @@ internal partial class Module1
       }
       while (remaining > 0U);
     }
-    return (tagDevice**) ((int) (_Count * 4U) + (long) (uint) start);
+    return (tagDevice**) ((int) (_Count * 4U) + (long) (uint) _Ptr);
   }
 
   internal static unsafe void GrowStringBuffer(ATL.CSimpleStringT* self, int nLength)
@@ -496,7 +485,7 @@ internal partial class Module1
     if (dataLength > nLength)
       nLength = dataLength;
     // A shared buffer is always copied into a new one, even if it is big enough.
-    if ((byte) (*(int*) ((long) (uint) stringData + 12L) > 1 ? 1 : 0) != 0)
+    if (*(int*) ((long) (uint) stringData + 12L) > 1)
     {
       Module1.ForkString(self, nLength);
     }
@@ -505,10 +494,9 @@ internal partial class Module1
       int allocLength = *(int*) ((long) (uint) stringData + 8L);
       if (allocLength >= nLength)
         return;
-      int current = allocLength;
       // Growth doubles up to 1024 and then adds 1024. Allocated 600 and need 700 gives 1200; 2000
       // and need 2100 gives 3024; 10 and need 50 gives 50.
-      int newLength = current <= 1024 ? current << 1 : current + 1024;
+      int newLength = allocLength <= 1024 ? allocLength << 1 : allocLength + 1024;
       if (newLength < nLength)
         newLength = nLength;
       Module1.ReallocateString(self, newLength);
@@ -632,9 +620,8 @@ internal partial class Module1
 
   internal static unsafe void** FillHandles(std.handle_vector* self, void** _Ptr, uint _Count, void** _Val)
   {
-    void** start = _Ptr;
     uint remaining = _Count;
-    void** cursor = start;
+    void** cursor = _Ptr;
     if (0U < _Count)
     {
       do
@@ -645,7 +632,7 @@ internal partial class Module1
       }
       while (remaining > 0U);
     }
-    return (void**) ((int) (_Count * 4U) + (long) (uint) start);
+    return (void**) ((int) (_Count * 4U) + (long) (uint) _Ptr);
   }
 
   internal static unsafe void DeallocateHandles(std.handle_allocator* self, void** _Ptr, uint __unnamed001) => Module1.delete((void*) _Ptr);
@@ -911,11 +898,8 @@ internal partial class Module1
       if (first > second)
         return 1;
     }
-    int result = 0;
     // If the first name ends first, the result is -1 when the second goes on, and 0 when both end
     // together.
-    if (second != 0)
-      result = ~result;
-    return result;
+    return second != 0 ? -1 : 0;
   }
 }
