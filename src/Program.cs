@@ -54,8 +54,8 @@ internal unsafe partial class Module1
       System.Console.Error.WriteLine("usage: Program.exe APK [APK ...]");
       return 1;
     }
-    CvivoApkInstallerApp* app = (CvivoApkInstallerApp*) Module1.@new(32U);
-    CvivoApkInstallerDlg* dialog = (CvivoApkInstallerDlg*) Module1.@new(124U);
+    CvivoApkInstallerApp* app = (CvivoApkInstallerApp*) Module1.@new((uint) sizeof (CvivoApkInstallerApp));
+    CvivoApkInstallerDlg* dialog = (CvivoApkInstallerDlg*) Module1.@new((uint) sizeof (CvivoApkInstallerDlg));
     // The path starts as an empty CString with one reference.
     uint empty = (uint) Module1.@new(17U);
     *(int*) ((long) empty + 12L) = 1;
@@ -79,11 +79,11 @@ internal unsafe partial class Module1
   // cleanups.
   internal static void InitializeGlobals()
   {
-    Module1.apkHelper = (CAPKHelper*) Module1.@new(360U);
+    Module1.apkHelper = (CAPKHelper*) Module1.@new((uint) sizeof (CAPKHelper));
     // The lock event starts signalled: nobody holds the helper.
     *(int*) ((long) (uint) Module1.apkHelper + 356L) = Module1.CreateEventA(null, 1, 1, null);
     Module1.RegisterApkHelperCleanup();
-    Module1.commander = (Commander*) Module1.@new(36U);
+    Module1.commander = (Commander*) Module1.@new((uint) sizeof (Commander));
     Module1.RegisterCommanderCleanup();
   }
 

@@ -115,7 +115,7 @@ internal unsafe partial class Module1
   internal static void InitializeAtExitLock()
   {
     if (Module1.atExitLock == null)
-      Module1.atExitLock = (CrtImplementationDetails.AtExitLock*) Module1.@new(4U);
+      Module1.atExitLock = (CrtImplementationDetails.AtExitLock*) Module1.@new((uint) sizeof (CrtImplementationDetails.AtExitLock));
     *(int*) Module1.atExitLock = (int) GCHandle.ToIntPtr(GCHandle.Alloc(new object()));
   }
 

@@ -47,7 +47,7 @@ public unsafe class ModuleTests
     // A second event is let through by nothing: the count stays.
     Module1.OnDomainUnload(null, EventArgs.Empty);
     Assert.Equal(0, Module1.domainCount);
-    CrtImplementationDetails.LanguageSupport* languageSupport = Module1.ConstructLanguageSupport((CrtImplementationDetails.LanguageSupport*) Module1.@new(4U));
+    CrtImplementationDetails.LanguageSupport* languageSupport = Module1.ConstructLanguageSupport((CrtImplementationDetails.LanguageSupport*) Module1.@new((uint) sizeof (CrtImplementationDetails.LanguageSupport)));
     Module1.InitializeModule(languageSupport);
     Module1.DestroyLanguageSupport(languageSupport);
     Assert.True(Module1.initialized == 1 && Module1.initializedPerProcess && Module1.IsAtExitLockInitialized());
@@ -59,7 +59,7 @@ public unsafe class ModuleTests
   {
     // A DllMain reason of 1 without a vcclrit reason is not safe for managed code.
     Module1.__native_dllmain_reason = 1U;
-    CrtImplementationDetails.LanguageSupport* languageSupport = Module1.ConstructLanguageSupport((CrtImplementationDetails.LanguageSupport*) Module1.@new(4U));
+    CrtImplementationDetails.LanguageSupport* languageSupport = Module1.ConstructLanguageSupport((CrtImplementationDetails.LanguageSupport*) Module1.@new((uint) sizeof (CrtImplementationDetails.LanguageSupport)));
     Exception thrown = Assert.ThrowsAny<Exception>(() => Module1.InitializeModule(languageSupport));
     Module1.DestroyLanguageSupport(languageSupport);
     Assert.Equal("The C++ module failed to load.\n", thrown.Message);
